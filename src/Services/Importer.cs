@@ -723,7 +723,7 @@ namespace ELTARO.Services
             return 25565;
         }
 
-        static int GuessJavaMajor(string mcVersion)
+        internal static int GuessJavaMajor(string mcVersion)
         {
             // An unknown version assumes 17. A failed TryParse sets the value to 0, so a
             // non-numeric first part also ends in 21.

@@ -187,4 +187,185 @@ namespace ELTARO.Services
             throw new InvalidOperationException("未找到 Arclight " + v.Id + " 的可下载文件。");
         }
     }
+
+    /// <summary>
+    /// Mojang 官方版本清单与原版服务端下载地址。清单在内存中缓存，ClearCache 后重新获取。
+    /// </summary>
+    public static class VanillaResolver
+    {
+        const string Manifest = "https://piston-meta.mojang.com/mc/game/version_manifest_v2.json";
+        static IList _versions;
+
+        public static void ClearCache() { _versions = null; }
+
+        static async Task<IList> ManifestVersionsAsync()
+        {
+            var cached = _versions;
+            if (cached != null) return cached;
+            var json = await Web.GetJsonAsync(Manifest).ConfigureAwait(false);
+            cached = Json.Get(json, "versions") as IList ?? new List<object>();
+            _versions = cached;
+            return cached;
+        }
+
+        public static async Task<List<VersionEntry>> VersionsAsync()
+        {
+            var result = new List<VersionEntry>();
+            foreach (var v in await ManifestVersionsAsync().ConfigureAwait(false))
+            {
+                string id = Json.Str(v, "id");
+                if (!string.IsNullOrEmpty(id)) result.Add(new VersionEntry(id, Json.Str(v, "type")));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 从版本 JSON 的 downloads.server.url 取官方地址，BMCLAPI 的版本直链作为备用；
+        /// 官方信息获取失败时直接使用该直链。
+        /// </summary>
+        public static async Task<DownloadPlan> PlanAsync(VersionEntry ver, IProgress<string> log)
+        {
+            string fileName = "minecraft_server." + ver.Id + ".jar";
+            string mirror = Mirrors.VersionServerUrl(ver.Id);
+            string url = null;
+            try
+            {
+                foreach (var v in await ManifestVersionsAsync().ConfigureAwait(false))
+                {
+                    if (Json.Str(v, "id") != ver.Id) continue;
+                    var detail = await Web.GetJsonAsync(Json.Str(v, "url")).ConfigureAwait(false);
+                    url = Json.Str(Json.Get(Json.Get(detail, "downloads"), "server"), "url");
+                    break;
+                }
+            }
+            catch (Exception ex) { if (log != null) log.Report("官方版本信息获取失败，改用镜像：" + ex.Message); }
+            if (log != null) log.Report("Minecraft " + ver.Id + " 原版服务端");
+            if (string.IsNullOrEmpty(url)) return new DownloadPlan { FileName = fileName, Url = mirror };
+            return new DownloadPlan { FileName = fileName, Url = url, FallbackUrl = mirror };
+        }
+    }
+
+    /// <summary>PaperMC 系列（Paper / Folia / Velocity / Waterfall）的版本列表。</summary>
+    public static class PaperResolver
+    {
+        /// <summary>"versions" 为 版本族 → 版本列表，按接口给出的顺序展开（新版本在前）。</summary>
+        public static async Task<List<VersionEntry>> VersionsAsync(string project)
+        {
+            var json = await Web.GetJsonAsync("https://fill.papermc.io/v3/projects/" + project).ConfigureAwait(false);
+            var result = new List<VersionEntry>();
+            var families = Json.Get(json, "versions") as IDictionary<string, object>;
+            if (families == null) return result;
+            foreach (var family in families)
+            {
+                var list = family.Value as IList;
+                if (list == null) continue;
+                foreach (var v in list)
+                {
+                    string id = Convert.ToString(v);
+                    if (!string.IsNullOrEmpty(id)) result.Add(new VersionEntry(id, id.Contains("-") ? "snapshot" : "release"));
+                }
+            }
+            return result;
+        }
+    }
+
+    /// <summary>Purpur 支持的游戏版本（接口按从旧到新给出，这里倒序为新版本在前）。</summary>
+    public static class PurpurResolver
+    {
+        public static async Task<List<VersionEntry>> VersionsAsync()
+        {
+            var json = await Web.GetJsonAsync("https://api.purpurmc.org/v2/purpur").ConfigureAwait(false);
+            var result = new List<VersionEntry>();
+            var list = Json.Get(json, "versions") as IList;
+            if (list == null) return result;
+            for (int i = list.Count - 1; i >= 0; i--) result.Add(new VersionEntry(Convert.ToString(list[i]), "release"));
+            return result;
+        }
+    }
+
+    /// <summary>Spigot：官方只提供 BuildTools，这里用 getbukkit 公共镜像上的成品 jar，版本取原版正式版。</summary>
+    public static class SpigotResolver
+    {
+        public static async Task<List<VersionEntry>> VersionsAsync()
+        {
+            var all = await VanillaResolver.VersionsAsync().ConfigureAwait(false);
+            return all.Where(v => v.IsRelease).ToList();
+        }
+
+        public static Task<DownloadPlan> PlanAsync(VersionEntry ver, IProgress<string> log)
+        {
+            if (log != null) log.Report("Spigot " + ver.Id + "（getbukkit 公共镜像）");
+            string name = "spigot-" + ver.Id + ".jar";
+            return Task.FromResult(new DownloadPlan { FileName = name, Url = "https://cdn.getbukkit.org/spigot/" + name });
+        }
+    }
+
+    /// <summary>Fabric 元数据：支持的游戏版本与最新的 installer 版本。</summary>
+    public static class FabricResolver
+    {
+        const string Meta = "https://meta.fabricmc.net/v2/versions/";
+
+        public static async Task<List<VersionEntry>> VersionsAsync()
+        {
+            var list = await Web.GetJsonAsync(Meta + "game").ConfigureAwait(false) as IList;
+            var result = new List<VersionEntry>();
+            if (list == null) return result;
+            foreach (var g in list)
+            {
+                string id = Json.Str(g, "version");
+                if (string.IsNullOrEmpty(id)) continue;
+                bool stable = string.Equals(Json.Str(g, "stable"), "true", StringComparison.OrdinalIgnoreCase);
+                result.Add(new VersionEntry(id, stable ? "release" : "snapshot"));
+            }
+            return result;
+        }
+
+        /// <summary>第一个稳定版 installer；没有稳定版时取第一个。</summary>
+        public static async Task<string> LatestInstallerAsync()
+        {
+            var list = await Web.GetJsonAsync(Meta + "installer").ConfigureAwait(false) as IList;
+            if (list == null || list.Count == 0) throw new InvalidOperationException("无法获取 Fabric installer 版本。");
+            foreach (var i in list)
+                if (string.Equals(Json.Str(i, "stable"), "true", StringComparison.OrdinalIgnoreCase)) return Json.Str(i, "version");
+            return Json.Str(list[0], "version");
+        }
+    }
+
+    /// <summary>Leaves 的版本与构建（api.leavesmc.org v2）。</summary>
+    public static class LeavesResolver
+    {
+        const string Api = "https://api.leavesmc.org/v2/projects/leaves";
+
+        public static async Task<List<VersionEntry>> VersionsAsync()
+        {
+            var json = await Web.GetJsonAsync(Api).ConfigureAwait(false);
+            var result = new List<VersionEntry>();
+            var list = Json.Get(json, "versions") as IList;
+            if (list == null) return result;
+            for (int i = list.Count - 1; i >= 0; i--) result.Add(new VersionEntry(Convert.ToString(list[i]), "release"));
+            return result;
+        }
+
+        /// <summary>构建列表，每项含 build、time、channel 与 downloads.application.name。</summary>
+        public static async Task<IList> GetBuildsAsync(string mc)
+        {
+            var json = await Web.GetJsonAsync(Api + "/versions/" + mc + "/builds").ConfigureAwait(false);
+            return Json.Get(json, "builds") as IList;
+        }
+
+        public static async Task<DownloadPlan> PlanAsync(VersionEntry ver, string buildId, IProgress<string> log)
+        {
+            var builds = await GetBuildsAsync(ver.Id).ConfigureAwait(false);
+            if (builds != null)
+                foreach (var b in builds)
+                {
+                    if (Json.Str(b, "build") != buildId) continue;
+                    string name = Json.Str(Json.Get(Json.Get(b, "downloads"), "application"), "name");
+                    if (string.IsNullOrEmpty(name)) break;
+                    if (log != null) log.Report("Leaves " + ver.Id + " build " + buildId);
+                    return new DownloadPlan { FileName = name, Url = Api + "/versions/" + ver.Id + "/builds/" + buildId + "/downloads/" + name };
+                }
+            throw new InvalidOperationException("Leaves 构建 " + buildId + " 没有下载地址。");
+        }
+    }
 }
