@@ -308,14 +308,14 @@ namespace ELTARO.Services
         }
 
         /// <summary>按游戏版本与加载器挑选最合适的文件并安装。</summary>
-        public static async Task<string> InstallAsync(ModEntry entry, ServerInstance inst, string mcVersion, string loader, IProgress<DlProgress> progress, IProgress<string> log, CancellationToken ct)
+        public static async Task<string> InstallAsync(ModEntry entry, ServerInstance inst, string mcVersion, string loader, IProgress<DlProgress> progress, IProgress<string> log = null, CancellationToken ct = default(CancellationToken))
         {
             ModFile file = await BestFileAsync(entry, mcVersion, loader, ct).ConfigureAwait(false);
             return await InstallFileAsync(entry.Title, entry.IsPlugin, file, inst, progress, log, ct).ConfigureAwait(false);
         }
 
         /// <summary>安装指定的版本文件。</summary>
-        public static async Task<string> InstallVersionAsync(ModProject project, ModVersion version, ServerInstance inst, IProgress<DlProgress> progress, IProgress<string> log, CancellationToken ct)
+        public static async Task<string> InstallVersionAsync(ModProject project, ModVersion version, ServerInstance inst, IProgress<DlProgress> progress, IProgress<string> log = null, CancellationToken ct = default(CancellationToken))
         {
             ModFile file = new ModFile { Url = version.Url, FileName = version.FileName, Size = version.Size, VersionName = version.VersionNumber };
             return await InstallFileAsync(project.Title, project.IsPlugin, file, inst, progress, log, ct).ConfigureAwait(false);

@@ -191,7 +191,7 @@ namespace ELTARO.Views.Tabs
             string msg = count > 1 ? $"安装后需要重启服务器才能生效。是否继续下载这 {count} 个项目？"
                                    : "安装后需要重启服务器才能生效。是否继续安装？";
             return await AppDialog.ConfirmAsync(this, "服务器运行中", msg,
-                count > 1 ? "继续下载" : "继续安装", "取消", dangerOk: false);
+                count > 1 ? "继续下载" : "继续安装", "取消", danger: false);
         }
 
         // ─────────── 批量下载 ───────────
@@ -435,7 +435,7 @@ namespace ELTARO.Views.Tabs
         {
             var f = (sender as Button)?.Tag as AddonFile;
             if (f == null) return;
-            bool ok = await AppDialog.ConfirmAsync(this, "删除文件", "确定删除 " + f.DisplayName + " ？", "删除", "取消", dangerOk: true);
+            bool ok = await AppDialog.ConfirmAsync(this, "删除文件", "确定删除 " + f.DisplayName + " ？", "删除", "取消", danger: true);
             if (!ok) return;
             try
             {
