@@ -16,7 +16,7 @@ namespace ELTARO.Tests
     /// <summary>Runs the stand-in Minecraft server of stubs/ through ServerHub and ServerRunner.</summary>
     public class RunServerTests
     {
-        static ServerInstance NewServer(bool autoRestart = false)
+        internal static ServerInstance NewServer(bool autoRestart = false)
         {
             TestEnv.Init();
             string dir = TestEnv.NewDir();
