@@ -75,38 +75,15 @@ namespace ELTARO.Services
             {
                 string line;
                 while ((line = await ReadLineAsync(control).ConfigureAwait(false)) != null)
-                    if (line.StartsWith("CONNECT ")) { var bridge = BridgeAsync(relay, line.Substring(8).Trim(), gamePort, ct); }
+                    if (line.StartsWith("CONNECT "))
+                    {
+                        var bridge = TunnelAsync(new TcpClient(), gamePort, relay, "DATA " + line.Substring(8).Trim(), _hostOpen, "好友已通过中继连入", "接入好友失败：", ct);
+                    }
             }
             catch { }
-            if (!ct.IsCancellationRequested) Say("与中继的连接已断开，联机已停止。");
-        }
-
-        async Task BridgeAsync(string relay, string session, int gamePort, CancellationToken ct)
-        {
-            var game = new TcpClient();
-            SslStream data = null;
-            try
-            {
-                Track(_hostOpen, game, ct);
-                await game.ConnectAsync(IPAddress.Loopback, gamePort).ConfigureAwait(false);
-                data = await ConnectAsync(relay).ConfigureAwait(false);
-                Track(_hostOpen, data, ct);
-                await WriteLineAsync(data, "DATA " + session).ConfigureAwait(false);
-                string answer = await ReadLineAsync(data).ConfigureAwait(false);
-                if (answer != "OK") throw new IOException(answer ?? "连接已关闭");
-                Say("好友已通过中继连入");
-                await PipeAsync(game.GetStream(), data).ConfigureAwait(false);
-                Say("一位好友的连接已结束");
-            }
-            catch (Exception ex)
-            {
-                if (!ct.IsCancellationRequested) Say("接入好友失败：" + ex.Message);
-            }
-            finally
-            {
-                game.Dispose();
-                if (data != null) data.Dispose();
-            }
+            if (ct.IsCancellationRequested) return;
+            StopHost();
+            Say("与中继的连接已断开，联机已停止。");
         }
 
         public void StopHost()
@@ -129,15 +106,15 @@ namespace ELTARO.Services
             {
                 await WriteLineAsync(conn, "CHECK " + code).ConfigureAwait(false);
                 string answer = await ReadLineAsync(conn).ConfigureAwait(false);
-                if (answer == "OK") return;
-                throw new InvalidOperationException(answer != null && answer.StartsWith("ERR ") ? answer.Substring(4) : "中继没有回应。");
+                if (answer != "OK") throw new InvalidOperationException(Reason(answer));
             }
         }
 
         public void Join(string code, string relay, int localPort)
         {
             if (Joining) throw new InvalidOperationException("已经在代理中。");
-            ParseRelay(relay);
+            string relayHost; int relayPort;
+            ParseRelay(relay, out relayHost, out relayPort);
             var listener = new TcpListener(IPAddress.Loopback, localPort);
             listener.Start();
             var cts = new CancellationTokenSource();
@@ -158,32 +135,7 @@ namespace ELTARO.Services
                 TcpClient client;
                 try { client = await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
                 catch { return; }
-                var tunnel = TunnelAsync(client, code, relay, ct);
-            }
-        }
-
-        async Task TunnelAsync(TcpClient client, string code, string relay, CancellationToken ct)
-        {
-            SslStream conn = null;
-            try
-            {
-                Track(_joinOpen, client, ct);
-                conn = await ConnectAsync(relay).ConfigureAwait(false);
-                Track(_joinOpen, conn, ct);
-                await WriteLineAsync(conn, "JOIN " + code).ConfigureAwait(false);
-                string answer = await ReadLineAsync(conn).ConfigureAwait(false);
-                if (answer != "OK") throw new IOException(answer != null && answer.StartsWith("ERR ") ? answer.Substring(4) : "中继没有回应。");
-                Say("已接通房主的世界");
-                await PipeAsync(client.GetStream(), conn).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                if (!ct.IsCancellationRequested) Say("连接房主失败：" + ex.Message);
-            }
-            finally
-            {
-                client.Dispose();
-                if (conn != null) conn.Dispose();
+                var tunnel = TunnelAsync(client, 0, relay, "JOIN " + code, _joinOpen, "已接通房主的世界", "连接房主失败：", ct);
             }
         }
 
@@ -204,6 +156,41 @@ namespace ELTARO.Services
         }
 
         // ---------- 连接与转发 ----------
+
+        /// <summary>
+        /// 把本机的一条连接经中继接通：connectPort 大于 0 时先连到 127.0.0.1 的该端口（房主一侧的游戏），
+        /// 再向中继发 request，回应 OK 后双向转发，直到任一端关闭。
+        /// </summary>
+        async Task TunnelAsync(TcpClient local, int connectPort, string relay, string request, List<IDisposable> open, string connected, string failed, CancellationToken ct)
+        {
+            SslStream conn = null;
+            try
+            {
+                Track(open, local, ct);
+                if (connectPort > 0) await local.ConnectAsync(IPAddress.Loopback, connectPort).ConfigureAwait(false);
+                conn = await ConnectAsync(relay).ConfigureAwait(false);
+                Track(open, conn, ct);
+                await WriteLineAsync(conn, request).ConfigureAwait(false);
+                string answer = await ReadLineAsync(conn).ConfigureAwait(false);
+                if (answer != "OK") throw new IOException(Reason(answer));
+                Say(connected);
+                await PipeAsync(local.GetStream(), conn).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                if (!ct.IsCancellationRequested) Say(failed + ex.Message);
+            }
+            finally
+            {
+                local.Dispose();
+                if (conn != null) conn.Dispose();
+            }
+        }
+
+        static string Reason(string answer)
+        {
+            return answer != null && answer.StartsWith("ERR ") ? answer.Substring(4) : "中继没有回应。";
+        }
 
         void Track(List<IDisposable> list, IDisposable item, CancellationToken ct)
         {
@@ -235,12 +222,6 @@ namespace ELTARO.Services
             if (colon <= 0 || !int.TryParse(r.Substring(colon + 1), out port) || port <= 0 || port > 65535)
                 throw new ArgumentException("中继地址应写成「主机:端口」，例如 127.0.0.1:62997。");
             host = r.Substring(0, colon);
-        }
-
-        static void ParseRelay(string relay)
-        {
-            string host; int port;
-            ParseRelay(relay, out host, out port);
         }
 
         static async Task<SslStream> ConnectAsync(string relay)

@@ -93,6 +93,9 @@ public class Installer {
             Assert.Equal(LaunchMode.ArgsFile, inst.Mode);
             Assert.Equal(Path.Combine(inst.Directory, "libraries", "net", "minecraftforge", "forge", "1.20.1-47.2.0", "win_args.txt"), inst.ArgsFilePath);
             Assert.Contains("installed", log);
+            // The mirror candidate is asked before the official address.
+            var asked = web.Requests.Where(r => r.EndsWith("installer.jar")).Select(r => new Uri(r).Host).Distinct().ToList();
+            Assert.Equal(new[] { "bmclapi2.bangbang93.com", "maven.minecraftforge.net" }, asked);
             Assert.True(inst.JarExists);
         }
 

@@ -68,6 +68,9 @@ namespace ELTARO.Tests
         public async Task StartsSendsCommandsFollowsPlayersAndStops()
         {
             var inst = NewServer();
+            // The console in GBK both ways, as on a Chinese Windows.
+            inst.OutputEncoding = inst.InputEncoding = "GBK";
+            inst.JvmArgs = "-Dfile.encoding=GBK -Dstdout.encoding=GBK -Dsun.stdout.encoding=GBK";
             var runner = ServerHub.Get(inst);
             Assert.Same(runner, ServerHub.Get(inst));
             var output = new ConcurrentQueue<string>();
@@ -96,8 +99,9 @@ namespace ELTARO.Tests
                 }
                 await TestEnv.WaitUntil(() => runner.Players.Count == 0, "Steve to leave");
 
-                using var again = Login(inst.Port, "Alex");
-                await TestEnv.WaitUntil(() => runner.Players.Contains("Alex"), "Alex to join");
+                // A Chinese name reaches Players only when the GBK output is decoded as GBK.
+                using var again = Login(inst.Port, "阿莱克斯");
+                await TestEnv.WaitUntil(() => runner.Players.Contains("阿莱克斯"), "阿莱克斯 to join");
                 await runner.StopAsync(10000);
                 Assert.False(runner.IsRunning);
                 Assert.False(runner.IsReady);
