@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using ELTARO.Models;
@@ -26,8 +27,8 @@ namespace ELTARO.Services
             }
             catch { loaded = null; }
             if (loaded == null) loaded = new AppSettings();
-            if (loaded.Servers == null) loaded.Servers = new System.Collections.Generic.List<ServerInstance>();
-            if (loaded.JavaPaths == null) loaded.JavaPaths = new System.Collections.Generic.List<string>();
+            if (loaded.Servers == null) loaded.Servers = new List<ServerInstance>();
+            if (loaded.JavaPaths == null) loaded.JavaPaths = new List<string>();
             Current = loaded;
 
             bool changed = false;
