@@ -128,10 +128,11 @@ namespace ELTARO.Tests
                 await TestEnv.WaitUntil(() => runner.IsReady, "Done");
                 KillFromOutside(inst);
                 await TestEnv.WaitUntil(() => !runner.IsRunning, "the crash to be seen");
-                await Task.Delay(4500);
+                // A restart comes about 3 s after the crash.
+                if (autoRestart) await TestEnv.WaitUntil(() => runner.IsReady, "Done after the restart");
+                else await Task.Delay(4500);
                 Assert.Equal(autoRestart ? 1 : 0, restarting);
                 Assert.Equal(autoRestart, runner.IsRunning);
-                if (autoRestart) await TestEnv.WaitUntil(() => runner.IsReady, "Done after the restart");
             }
             finally { await runner.StopAsync(5000); }
         }
