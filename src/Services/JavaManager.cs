@@ -227,12 +227,7 @@ namespace ELTARO.Services
             var urls = Mirrors.JavaMirrors(major, name);
             urls.Add(link);
             if (log != null) log.Report("正在下载 " + name + " ...");
-            var dl = new Progress<DlProgress>(p =>
-            {
-                if (progress != null && p.Fraction >= 0) progress.Report(p.Fraction);
-                if (speed != null) speed.Report(p);
-            });
-            await FastDownload.DownloadAsync(urls, zip, dl, ct).ConfigureAwait(false);
+            await FastDownload.DownloadAsync(urls, zip, Downloader.Forward(progress, speed), ct).ConfigureAwait(false);
 
             if (log != null) log.Report("正在解压 Java " + major + " ...");
             using (ZipArchive archive = ZipFile.OpenRead(zip))

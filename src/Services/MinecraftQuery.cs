@@ -66,8 +66,8 @@ namespace ELTARO.Services
 
             byte[] packet = await ReadExactAsync(stream, await ReadVarIntAsync(stream).ConfigureAwait(false)).ConfigureAwait(false);
             var body = new MemoryStream(packet);
-            if (ReadVarInt(body) != 0) throw new InvalidDataException("不是状态响应。");
-            int length = ReadVarInt(body);
+            if (await ReadVarIntAsync(body).ConfigureAwait(false) != 0) throw new InvalidDataException("不是状态响应。");
+            int length = await ReadVarIntAsync(body).ConfigureAwait(false);
             string json = Encoding.UTF8.GetString(packet, (int)body.Position, length);
 
             var root = Json.Parse(json);
@@ -110,19 +110,6 @@ namespace ELTARO.Services
                 v >>= 7;
             }
             s.WriteByte((byte)v);
-        }
-
-        static int ReadVarInt(Stream s)
-        {
-            int value = 0, shift = 0, b;
-            do
-            {
-                b = s.ReadByte();
-                if (b < 0) throw new EndOfStreamException();
-                value |= (b & 0x7F) << shift;
-                shift += 7;
-            } while ((b & 0x80) != 0 && shift < 35);
-            return value;
         }
 
         static async Task<int> ReadVarIntAsync(Stream s)

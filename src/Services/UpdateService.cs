@@ -63,14 +63,15 @@ namespace ELTARO.Services
 
                 step = "启动更新程序";
                 string appDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
-                string exe = Process.GetCurrentProcess().MainModule.FileName;
+                var self = Process.GetCurrentProcess();
+                string exe = self.MainModule.FileName;
                 string script = Path.Combine(root, "update.bat");
                 File.WriteAllText(script, string.Join("\r\n", new[]
                 {
                     "@echo off",
                     "chcp 65001 >nul",
                     ":wait",
-                    "tasklist /FI \"PID eq " + Process.GetCurrentProcess().Id + "\" 2>nul | find \"" + Process.GetCurrentProcess().Id + "\" >nul",
+                    "tasklist /FI \"PID eq " + self.Id + "\" 2>nul | find \"" + self.Id + "\" >nul",
                     "if not errorlevel 1 (timeout /t 1 /nobreak >nul & goto wait)",
                     "xcopy \"" + staging + "\\*\" \"" + appDir + "\\\" /E /Y /I /Q >nul",
                     "start \"\" \"" + exe + "\"",
