@@ -224,7 +224,10 @@ namespace ELTARO.Services
                 req.Headers.Range = new RangeHeaderValue(start, end);
                 using (var resp = await Web.DownloadClient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
                 {
-                    resp.EnsureSuccessStatusCode();
+                    // Only a 206 reply holds just this range. Any other answer, such as a 200 with
+                    // the whole file, throws, and the caller falls back to a single stream.
+                    if (resp.StatusCode != HttpStatusCode.PartialContent)
+                        throw new HttpRequestException("服务器未按范围返回数据（" + (int)resp.StatusCode + "）");
                     using (var src = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     using (var dst = new FileStream(dest, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 81920, true))
                     {

@@ -61,10 +61,10 @@ namespace ELTARO.Services
 
         /// <summary>
         /// Tried first so an old-style number wins. For "paper-1.20.4-450" this gives "1.20.4".
-        /// Only when no "1.x" run exists does the broader pattern apply; for "server-24.1" that
-        /// gives "24.1".
+        /// A "1.x" run must not follow a dot, so the tail of "26.1.2" is no match. Only when no
+        /// "1.x" run exists does the broader pattern apply; for "server-24.1" that gives "24.1".
         /// </summary>
-        static readonly Regex McVersionRe = new Regex(@"\b(1\.\d{1,2}(?:\.\d{1,2})?)\b", RegexOptions.Compiled);
+        static readonly Regex McVersionRe = new Regex(@"(?<!\.)\b(1\.\d{1,2}(?:\.\d{1,2})?)\b", RegexOptions.Compiled);
         static readonly Regex ModernVersionRe = new Regex(@"\b(\d{1,2}\.\d{1,2}(?:\.\d{1,2})?)\b", RegexOptions.Compiled);
         /// <summary>
         /// A plain regex instead of a JSON parser: it takes the first "id" string anywhere in the

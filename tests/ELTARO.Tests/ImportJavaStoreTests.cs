@@ -27,6 +27,10 @@ namespace ELTARO.Tests
             Assert.Equal("1.20.4", inst.McVersion);
             Assert.Equal("老朋友的服", inst.Name);
             Assert.Equal(25601, inst.Port);
+
+            // A modern number whose first part is not 1 is read whole, not from its "1.2" tail.
+            File.WriteAllBytes(jar, TestEnv.Zip(("META-INF/MANIFEST.MF", "Manifest-Version: 1.0\nImplementation-Version: 26.1.2\n")));
+            Assert.Equal("26.1.2", Importer.FromJar(jar, out _).McVersion);
         }
 
         [Fact]
@@ -142,6 +146,11 @@ namespace ELTARO.Tests
             Assert.Equal(body, File.ReadAllBytes(dest));
             Assert.True(files.RangeRequests > 2);
             Assert.Equal(1.0, last.Fraction);
+
+            // A server that offers ranges but answers each one with the whole file gets one stream.
+            files.IgnoreRanges = true;
+            await FastDownload.DownloadAsync(url, dest, null, CancellationToken.None);
+            Assert.Equal(body, File.ReadAllBytes(dest));
         }
 
         [Fact]

@@ -62,6 +62,8 @@ namespace ELTARO.Tests
         readonly HttpListener _listener = new HttpListener();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public int RangeRequests;
+        /// <summary>Answers ranged GETs with the whole file and 200, as some servers do.</summary>
+        public bool IgnoreRanges;
         public string Prefix { get; }
 
         public LocalHttp()
@@ -97,7 +99,7 @@ namespace ELTARO.Tests
                 resp.AddHeader("Accept-Ranges", "bytes");
                 long start = 0, end = body.Length - 1;
                 string range = ctx.Request.Headers["Range"];
-                if (range != null && range.StartsWith("bytes="))
+                if (range != null && range.StartsWith("bytes=") && !IgnoreRanges)
                 {
                     Interlocked.Increment(ref RangeRequests);
                     var parts = range.Substring(6).Split('-');
