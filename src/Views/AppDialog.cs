@@ -58,6 +58,7 @@ namespace ELTARO.Views
             private readonly AdornerLayer _layer;
             private readonly TaskCompletionSource<bool> _tcs;
             private readonly Button _ok;
+            private readonly Button? _cancel;
             private readonly bool _canCancel;
             private bool _finished;
             private readonly ScaleTransform _scale = new ScaleTransform(1, 1);
@@ -122,7 +123,7 @@ namespace ELTARO.Views
                     Margin = new Thickness(0, 22, 0, 0)
                 };
                 // An alert has no cancel button, and Esc does nothing there. Enter confirms in
-                // both kinds of dialog.
+                // both kinds of dialog, unless focus is on the cancel button.
                 if (canCancel)
                 {
                     var cancel = new Button
@@ -135,6 +136,7 @@ namespace ELTARO.Views
                     };
                     cancel.Click += (s, e) => Finish(false);
                     buttons.Children.Add(cancel);
+                    _cancel = cancel;
                 }
                 _ok = new Button
                 {
@@ -181,7 +183,7 @@ namespace ELTARO.Views
             private void OnKeyDown(object sender, KeyEventArgs e)
             {
                 if (e.Key == Key.Escape && _canCancel) { Finish(false); e.Handled = true; }
-                else if (e.Key == Key.Return) { Finish(true); e.Handled = true; }
+                else if (e.Key == Key.Return) { Finish(e.OriginalSource != _cancel); e.Handled = true; }
             }
 
             private void Finish(bool ok)

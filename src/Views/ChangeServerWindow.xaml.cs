@@ -55,9 +55,9 @@ namespace ELTARO.Views
             try
             {
                 // Each core change starts a fresh fetch; if the user switches core again before
-                // one finishes, the later-finishing fetch sets the list, and it may belong to the
-                // earlier core.
+                // one finishes, the earlier core's result is dropped when it comes in.
                 var list = await FetchAsync(sw);
+                if (CmbCore.SelectedItem != sw) return;
                 CmbVersion.ItemsSource = list;
                 if (list.Count > 0)
                 {
@@ -79,7 +79,7 @@ namespace ELTARO.Views
             }
             catch (Exception ex)
             {
-                Append("获取失败：" + ex.Message);
+                if (CmbCore.SelectedItem == sw) Append("获取失败：" + ex.Message);
             }
         }
 
@@ -152,11 +152,13 @@ namespace ELTARO.Views
             {
                 if (!Directory.Exists(_inst.Directory)) Directory.CreateDirectory(_inst.Directory);
 
-                // 先清理旧核心产物
+                // 先解析新核心：解析失败时旧核心原样保留
+                var plan = await Downloader.ResolvePlanAsync(sw, ver, progress);
+
+                // 再清理旧核心产物
                 DeleteOldCoreFiles(_inst.Directory, Append);
 
-                // 解析并下载安装新核心（复用同一个 Downloader）
-                var plan = await Downloader.ResolvePlanAsync(sw, ver, progress);
+                // 下载安装新核心（复用同一个 Downloader）
                 await Downloader.ExecuteAsync(plan, _inst.Directory, _inst, pct, progress);
 
                 // 登记新核心（保留名称、目录、设置等其它字段）
