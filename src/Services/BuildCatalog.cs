@@ -21,11 +21,14 @@ namespace ELTARO.Services
         public static void Invalidate(string swId)
         {
             // Keys are copied first because removing from a Dictionary while enumerating its Keys
-            // throws.
-            var keys = new List<string>(Cache.Keys);
-            // Keys are built as "swId|mcVersion". Matching on the trailing "|" stops "paper" from
-            // also clearing "paperx|…" entries.
-            foreach (var k in keys) if (k.StartsWith(swId + "|", StringComparison.OrdinalIgnoreCase)) Cache.Remove(k);
+            // throws. The same lock as ListAsync guards both steps.
+            lock (Cache)
+            {
+                var keys = new List<string>(Cache.Keys);
+                // Keys are built as "swId|mcVersion". Matching on the trailing "|" stops "paper"
+                // from also clearing "paperx|…" entries.
+                foreach (var k in keys) if (k.StartsWith(swId + "|", StringComparison.OrdinalIgnoreCase)) Cache.Remove(k);
+            }
         }
 
         public static async Task<List<BuildOption>> ListAsync(ServerSoftware sw, string mcVersion, IProgress<string> log)
@@ -67,9 +70,9 @@ namespace ELTARO.Services
             var result = new List<BuildOption>();
             if (arr == null) return result;
             // Cached raw Paper build array under "project|mc", so PaperPlanAsync can find a
-            // build's download entry without fetching the list again. Unlike Cache, this is
-            // written without a lock and Invalidate never clears it.
-            RawBuilds[project + "|" + mc] = arr;
+            // build's download entry without fetching the list again. It has its own lock;
+            // Invalidate does not clear it, since the refetch that follows replaces it here.
+            lock (RawBuilds) { RawBuilds[project + "|" + mc] = arr; }
             var items = new List<KeyValuePair<double, BuildOption>>();
             foreach (var b in arr)
             {
@@ -226,13 +229,13 @@ namespace ELTARO.Services
             {
                 string tag = Json.Str(rel, "tag_name");
                 if (string.IsNullOrEmpty(tag)) continue;
-                // This is a plain substring test, so "1.20" also matches tags for "1.20.1". Only
-                // the first 50 releases returned are searched.
-                if (tag.IndexOf(mc, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                // The tag's game version must equal mc, so "1.20" does not match tags for
+                // "1.20.1". Only the first 50 releases returned are searched.
+                if (ArclightResolver.ExtractMc(tag) != mc) continue;
                 string date = Json.Str(rel, "published_at") ?? "";
-                // Any tag containing "forge" is labelled Forge. A tag containing "neoforge" also
-                // contains "forge", so it gets the Forge label as well.
-                result.Add(new BuildOption { Id = tag, Label = tag, Channel = "stable", Note = (date.Length >= 10 ? date.Substring(0, 10) + "  ·  " : "") + (tag.IndexOf("forge", StringComparison.OrdinalIgnoreCase) >= 0 ? "Forge 内核" : "NeoForge 内核"), Recommended = result.Count == 0 });
+                // A tag containing "neoforge" is labelled NeoForge; any other tag is labelled
+                // Forge.
+                result.Add(new BuildOption { Id = tag, Label = tag, Channel = "stable", Note = (date.Length >= 10 ? date.Substring(0, 10) + "  ·  " : "") + (tag.IndexOf("neoforge", StringComparison.OrdinalIgnoreCase) >= 0 ? "NeoForge 内核" : "Forge 内核"), Recommended = result.Count == 0 });
             }
             return result;
         }
@@ -295,7 +298,7 @@ namespace ELTARO.Services
             object raw;
             // A stored value that is not an IList is ignored, and the build list is fetched again
             // over the network.
-            if (RawBuilds.TryGetValue(cacheKey, out raw)) arr = raw as IList;
+            lock (RawBuilds) { if (RawBuilds.TryGetValue(cacheKey, out raw)) arr = raw as IList; }
             if (arr == null)
             {
                 var json = await Web.GetJsonAsync("https://fill.papermc.io/v3/projects/" + project + "/versions/" + mc + "/builds").ConfigureAwait(false);

@@ -416,8 +416,9 @@ namespace ELTARO.Services
             s = Regex.Replace(s, @"```[^\n]*\n?", "");
             s = s.Replace("```", "");
             s = Regex.Replace(s, @"^\s{0,3}#{1,6}\s*", "", RegexOptions.Multiline);
-            s = Regex.Replace(s, @"(\*\*|__)(.*?)\1", "$2");
-            s = Regex.Replace(s, @"(\*|_)(.*?)\1", "$2");
+            // 下划线只在词边界上算强调，snake_case 之类的名字保持原样
+            s = Regex.Replace(s, @"\*\*(.*?)\*\*|(?<!\w)__(.*?)__(?!\w)", "$1$2");
+            s = Regex.Replace(s, @"\*(.*?)\*|(?<!\w)_(.*?)_(?!\w)", "$1$2");
             s = s.Replace("`", "");
             s = Regex.Replace(s, @"^\s*[-*+]\s+", "• ", RegexOptions.Multiline);
             s = Regex.Replace(s, @"\n{3,}", "\n\n");

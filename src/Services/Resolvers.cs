@@ -148,7 +148,7 @@ namespace ELTARO.Services
         /// Returns the first dash- or slash-separated part starting with "1.", such as "1.20.1"
         /// from "x/1.20.1-y". Tags without one are dropped.
         /// </summary>
-        static string ExtractMc(string tag)
+        internal static string ExtractMc(string tag)
         {
             var parts = tag.Split(new[] { '-', '/' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var p in parts)

@@ -25,17 +25,16 @@ namespace ELTARO.Views
             _runner = runner;
             _localIp = GetLocalIp();
 
-            _runner.PlayersChanged += OnPlayersChanged;
-
             _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             _timer.Tick += (s, e) => UpdateDynamic();
             _timer.Start();
-            // The timer runs only while the tab is loaded. Loaded also re-reads the settings
-            // shown.
-            this.Unloaded += (s, e) => _timer.Stop();
+            // The timer and the player subscription run only while the tab is loaded, so the
+            // long-lived runner does not keep a closed tab alive. Loaded also re-reads the
+            // settings shown.
+            this.Unloaded += (s, e) => { _timer.Stop(); _runner.PlayersChanged -= OnPlayersChanged; };
             // The constructor already started the timer, so the first Loaded starts it again,
             // which WPF ignores.
-            this.Loaded += (s, e) => { _timer.Start(); RefreshInfo(); };
+            this.Loaded += (s, e) => { _timer.Start(); _runner.PlayersChanged += OnPlayersChanged; RefreshInfo(); };
         }
 
         public void RefreshInfo()

@@ -39,13 +39,14 @@ namespace ELTARO.Views.Tabs
 
         async Task OpenDetailAsync(ModEntry entry)
         {
+            // Animates only when the panel appears, not when it is reopened over itself; read
+            // before CloseDetail collapses it.
+            bool wasHidden = PanelDetail.Visibility != Visibility.Visible;
             // Cancels any earlier detail load and bumps _detailGen before the new number is taken.
             CloseDetail(animate: false);
             var cts = _detailCts = new CancellationTokenSource();
             _detailEntry = entry;
             int gen = ++_detailGen;
-            // Animates only when the panel appears, not when it is reopened over itself.
-            bool wasHidden = PanelDetail.Visibility != Visibility.Visible;
             PanelDetail.Visibility = Visibility.Visible;
             ResultList.Visibility = Visibility.Collapsed;
             PanelInstalled.Visibility = Visibility.Collapsed;

@@ -154,13 +154,17 @@ namespace ELTARO.Views.Tabs
             TxtSearch.LostKeyboardFocus += (s, e) => UpdateWatermark();
 
             // Kind and installed list come first; the version list is awaited before the first
-            // search so that search already uses the server's version as filter.
+            // search so that search already uses the server's version as filter. The filters are
+            // set up on the first Loaded only, so a later one keeps what the user chose.
             Loaded += async (s, e) =>
             {
                 ApplyKind();
                 RefreshInstalled();
-                BuildLoaderOptions();
-                await LoadVersionOptionsAsync();
+                if (CmbVersion.Items.Count == 0)
+                {
+                    BuildLoaderOptions();
+                    await LoadVersionOptionsAsync();
+                }
                 // Skipped when a search already filled the list, for example after an earlier
                 // Loaded.
                 if (_results.Count == 0) await RunSearchAsync(reset: true);
