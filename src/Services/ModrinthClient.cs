@@ -271,11 +271,10 @@ namespace ELTARO.Services
             if (!string.IsNullOrEmpty(mcVersion)) param.Add(ArrayParam("game_versions", mcVersion));
             if (param.Count > 0) path += "?" + string.Join("&", param);
             string json = await GetJsonAsync(path, ct).ConfigureAwait(false);
-            object parsed = Json.Parse(json);
-            IList list2 = parsed as IList;
+            IList list = Json.Parse(json) as IList;
             var result = new List<ModVersion>();
-            if (list2 == null) return result;
-            foreach (object v in list2)
+            if (list == null) return result;
+            foreach (object v in list)
             {
                 ModVersion item = ToVersion(v);
                 if (item != null) result.Add(item);
