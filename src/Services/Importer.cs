@@ -729,15 +729,15 @@ namespace ELTARO.Services
             // non-numeric first part also ends in 21.
             if (string.IsNullOrEmpty(mcVersion) || mcVersion == "未知") return 17;
             string[] p = mcVersion.Split('.');
-            int a = 1, b = 0, c2 = 0;
-            if (p.Length > 0) int.TryParse(p[0], out a);
-            if (p.Length > 1) int.TryParse(p[1], out b);
-            if (p.Length > 2) int.TryParse(p[2], out c2);
+            int major = 1, minor = 0, patch = 0;
+            if (p.Length > 0) int.TryParse(p[0], out major);
+            if (p.Length > 1) int.TryParse(p[1], out minor);
+            if (p.Length > 2) int.TryParse(p[2], out patch);
             // Any first part other than 1 gives 21, e.g. "26.1". Examples: "1.20.5" gives 21,
             // "1.20.4" gives 17, "1.16.5" gives 8.
-            if (a != 1) return 21;
-            if (b >= 21 || (b == 20 && c2 >= 5)) return 21;
-            if (b >= 17) return 17;
+            if (major != 1) return 21;
+            if (minor >= 21 || (minor == 20 && patch >= 5)) return 21;
+            if (minor >= 17) return 17;
             return 8;
         }
 
