@@ -54,7 +54,7 @@ namespace ELTARO.Views
             int max = props.GetInt("max-players", 20);
 
             TxtMemory.Text = _inst.MaxMemoryMb + " MB";
-            TxtMem2.Text = _inst.MinMemoryMb + " ~ " + _inst.MaxMemoryMb + " MB";
+            TxtMemoryRange.Text = _inst.MinMemoryMb + " ~ " + _inst.MaxMemoryMb + " MB";
             // Shows the folder two levels above the Java executable. For C:\jdk-17\bin\java.exe
             // that is "jdk-17".
             TxtJava.Text = string.IsNullOrEmpty(_inst.JavaPath) ? "（自动选择）" : System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(System.IO.Path.GetDirectoryName(_inst.JavaPath)));
