@@ -160,8 +160,7 @@ namespace ELTARO.Views
                 p.Set("enable-command-block", ChkCommandBlock.IsChecked == true ? "true" : "false");
                 // The port is not edited on this tab. It is read back from the properties file so
                 // _inst follows any edit made to the file directly.
-                int portInFile = p.GetInt("server-port", _inst.Port);
-                _inst.Port = portInFile;
+                _inst.Port = p.GetInt("server-port", _inst.Port);
 
                 // The instance is persisted only after the properties have been set. ServerChanged
                 // is raised only when both succeed.

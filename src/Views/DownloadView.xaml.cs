@@ -104,7 +104,7 @@ namespace ELTARO.Views
             // Every path that changes _busy, _loading or _animating must call UpdateStep
             // afterwards, or Next stays disabled or enabled out of step with the real state.
             BtnNext.IsEnabled = !_busy && !_loading && !_animating && !eulaMissing;
-            BtnNext.ToolTip = eulaMissing ? "请先勾选同意 Minecraft 最终用户许可协议（EULA）" : (string)null;
+            BtnNext.ToolTip = eulaMissing ? "请先勾选同意 Minecraft 最终用户许可协议（EULA）" : null;
             BtnBack.IsEnabled = !_busy && !_loading && !_animating;
 
             UpdateStatus();
