@@ -60,7 +60,7 @@ namespace ELTARO.Services
                     Hosting = true;
                 }
                 Say("联机编号 " + Code + " 已创建，转发到本机端口 " + gamePort);
-                var loop = HostLoopAsync(control, relay, gamePort, cts.Token);
+                _ = HostLoopAsync(control, relay, gamePort, cts.Token);
             }
             catch
             {
@@ -77,7 +77,7 @@ namespace ELTARO.Services
                 while ((line = await ReadLineAsync(control).ConfigureAwait(false)) != null)
                     if (line.StartsWith("CONNECT "))
                     {
-                        var bridge = TunnelAsync(new TcpClient(), gamePort, relay, "DATA " + line.Substring(8).Trim(), _hostOpen, "好友已通过中继连入", "接入好友失败：", ct);
+                        _ = TunnelAsync(new TcpClient(), gamePort, relay, "DATA " + line.Substring(8).Trim(), _hostOpen, "好友已通过中继连入", "接入好友失败：", ct);
                     }
             }
             catch { }
@@ -125,7 +125,7 @@ namespace ELTARO.Services
                 Joining = true;
             }
             Say("本机代理已在 127.0.0.1:" + localPort + " 监听，编号 " + code);
-            var loop = AcceptLoopAsync(listener, code, relay, cts.Token);
+            _ = AcceptLoopAsync(listener, code, relay, cts.Token);
         }
 
         async Task AcceptLoopAsync(TcpListener listener, string code, string relay, CancellationToken ct)
@@ -135,7 +135,7 @@ namespace ELTARO.Services
                 TcpClient client;
                 try { client = await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
                 catch { return; }
-                var tunnel = TunnelAsync(client, 0, relay, "JOIN " + code, _joinOpen, "已接通房主的世界", "连接房主失败：", ct);
+                _ = TunnelAsync(client, 0, relay, "JOIN " + code, _joinOpen, "已接通房主的世界", "连接房主失败：", ct);
             }
         }
 
