@@ -224,9 +224,9 @@ namespace ELTARO.Views.Tabs
         void UpdateFilterChips()
         {
             if (TxtFilter == null) return;
-            var loaders = LoaderFilter();
+            var loader = LoaderFilter();
             var v = VersionFilter() ?? AllVersions;
-            TxtFilter.Text = $"{v} · {(loaders == null ? AllLoaders : DisplayLoader(loaders))}";
+            TxtFilter.Text = $"{v} · {(loader == null ? AllLoaders : DisplayLoader(loader))}";
         }
 
         // ─────────── 商店 / 已安装切换 ───────────
